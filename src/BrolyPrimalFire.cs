@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using FaintAnimeUtilities;
+using RoR2;
 using UnityEngine;
 
 namespace BrolyMod

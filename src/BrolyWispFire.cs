@@ -196,7 +196,7 @@ namespace BrolyMod
         }
 
 
-        public static ParticleSystem Spawn(Transform parent)
+        public static ParticleSystem Spawn(Transform parent = null)
         {
             // Returns null when no template was found, so callers must handle a null result.
             if (!Ready) return null;

@@ -104,7 +104,7 @@ namespace BrolyMod
                 Vector3 gp = default, gn = default;
                 // Landing on the ground counts as terrain impact; the crater is placed at the
                 // ground point found below the body.
-                FighterCrater.FindGround(pos, ref gp, ref gn);
+                FighterCrater.FindGround(pos, out gp, out gn);
                 Explode(gp, gn, true, Radius, damage);
             }
             else if (age >= MaxFlightTime) Explode(pos, Vector3.up, false, Radius, damage);

@@ -97,7 +97,7 @@ namespace BrolyMod
                 Vector3 g = default, up = default;
                 // A crater is only placed when ground is found under 3m below the feet, so one is
                 // not stamped on far-off terrain while airborne.
-                if (FighterCrater.FindGround(foot, ref g, ref up) && foot.y - g.y < 3f)
+                if (FighterCrater.FindGround(foot, out g, out up) && foot.y - g.y < 3f)
                     FighterCrater.SpawnLocal(g, up, CraterSize * AreaMult, BrolyContent.Crater);
             }
 

@@ -300,7 +300,7 @@ namespace BrolyMod
                 BrolyKi.Fx("GiganticRageSlamImpact", base.gameObject), position, Quaternion.identity, 2f, null);
 
             Vector3 groundPoint = default, groundNormal = default;
-            if (FighterCrater.FindGround(position, ref groundPoint, ref groundNormal))
+            if (FighterCrater.FindGround(position, out groundPoint, out groundNormal))
                 FighterCrater.SpawnLocal(
                     groundPoint, groundNormal, big ? 8f : 4.5f, BrolyContent.Crater);
 

@@ -76,15 +76,15 @@ namespace BrolyMod {
         FighterCrater.SpawnLocal(ground, normal, 10f, BrolyContent.Crater);
       }
       // The flash's scale follows the hit radius, so with AreaMult 1.5 both cover 16.5 units.
-      var blast = BlastRadius * AreaMult;
+      var blast = GiganticSlam.BlastRadius * AreaMult;
       FighterUtil.SpawnLocal(BrolyKi.Fx("GiganticRageSlamImpact", gameObject), point, Quaternion.identity, 2f);
       var flash = BrolyContent.BeamImpactEffect.For(gameObject);
       if (flash) EffectManager.SpawnEffect(flash, new EffectData { origin = point, scale = blast }, false);
       FighterUtil.PlaySound("Play_Broly_Grab_Finisher", gameObject, FighterSoundKind.Seated);
       FighterUtil.Shake(point, 1f, 0.6f, 50f, 100f);
-      if (isAuthority) HitSphere(point + Vector3.up, blast, ImpactDamage, 1f, Vector3.up * 800f, 2500f,
+      if (isAuthority) HitSphere(point + Vector3.up, blast, GiganticSlam.ImpactDamage, 1f, Vector3.up * 800f, 2500f,
         RoR2.DamageType.Stun1s, BrolyContent.MeleeHitEffect);
-      StunTarget(StunDuration);
+      StunTarget(GiganticSlam.StunDuration);
     }
 
     public override void OnExit() {

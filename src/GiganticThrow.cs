@@ -216,7 +216,7 @@ namespace BrolyMod {
         serverLastPosition = transform.position;
         ramTimer -= Time.fixedDeltaTime;
         // Hits land at most every 0.1 seconds and only while moving at least 6 units per second.
-        if (ramTimer <= 0f && serverVelocity.magnitude >= RamMinSpeed) {
+        if (ramTimer <= 0f && serverVelocity.magnitude >= GiganticThrow.RamMinSpeed) {
           ramTimer = RamInterval;
           ServerRam();
         }
@@ -246,7 +246,7 @@ namespace BrolyMod {
       var ramCenter = transform.position + moveDir * 1.8f;   // ahead of Broly, along his movement
       // Example: at 30 units per second, 30*0.15 = 4.5 times damage; the coefficient caps at 8
       // from about 53.3 upward.
-      float ramDamage = Mathf.Min(RamMaxDamage, speed * RamDamagePerSpeed);
+      float ramDamage = Mathf.Min(GiganticThrow.RamMaxDamage, speed * GiganticThrow.RamDamagePerSpeed);
       var team = GetTeam();
       foreach (var collider in Physics.OverlapSphere(ramCenter, RamRadius, LayerIndex.entityPrecise.mask)) {
         var hurtBox = collider.GetComponent<RoR2.HurtBox>();
@@ -385,7 +385,7 @@ namespace BrolyMod {
           GiganticRage.ServerLaunchVictim(target, horizontal);
           // The thrown body hurts whatever it hits on the way.
           var thrownEnemy = target.GetComponent<BrolyThrownEnemy>() ?? target.AddComponent<BrolyThrownEnemy>();
-          thrownEnemy.Setup(gameObject, damageStat * ImpactDamageCoefficient, damageStat * 4, RollCrit(), horizontal);
+          thrownEnemy.Setup(gameObject, damageStat * GiganticThrow.ImpactDamageCoefficient, damageStat * 4, RollCrit(), horizontal);
         }
       }
 
