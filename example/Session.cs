@@ -33,6 +33,7 @@ namespace BrolyExample
                 ? $"title screen: {figure.name} at {V(figure.transform.position)}, scale {F(figure.transform.localScale.x)}"
                 : "title screen: no figure");
             Stage.Begin(BodyName);
+            Host.Step(0.02f);
             output.WriteLine($"stage: {BodyName} at {V(Broly.transform.position)} facing {V(Broly.transform.forward)}");
         }
 
@@ -46,11 +47,14 @@ namespace BrolyExample
         {
             var t = Split(line);
             if (t.Count == 0 || t[0].StartsWith("#")) return;
+            int errors = Host.Errors.Count;
             try
             {
                 if (!Do(t)) output.WriteLine("? skipped malformed line: " + line);
             }
             catch (FormatException) { output.WriteLine("? skipped malformed line: " + line); }
+            // What the game would log from scripts that threw meanwhile.
+            foreach (var e in Host.Errors.Skip(errors)) output.WriteLine("! " + e.GetType().Name + ": " + e.Message);
         }
 
         bool Do(List<string> t)

@@ -91,18 +91,21 @@ namespace FaintAnimeUtilities
             return characterBody ? characterBody.corePosition : transform.position;
         }
 
-        // Where a hand-anchored effect or beam sits: Chest = the chest bone, else between the hands.
+        // Where a hand-anchored effect or beam sits; Center and BothHands are between the hands.
         internal Vector3 HandPoint(HandPosition where)
         {
-            if (where == HandPosition.Chest)
+            switch (where)
             {
-                var a = Animator;
-                var t = a ? a.GetBoneTransform(HumanBodyBones.Chest) : null;
-                if (!t && a) t = a.GetBoneTransform(HumanBodyBones.UpperChest);
-                if (t) return t.position;
-                return characterBody ? characterBody.corePosition : transform.position;
+                case HandPosition.RightHand: return RightHandPosition;
+                case HandPosition.LeftHand: return LeftHandPosition;
+                case HandPosition.Head: return BonePosition(HumanBodyBones.Head);
+                case HandPosition.Chest:
+                    var a = Animator;
+                    var t = a ? a.GetBoneTransform(HumanBodyBones.Chest) : null;
+                    if (!t && a) t = a.GetBoneTransform(HumanBodyBones.UpperChest);
+                    return t ? t.position : BonePosition(HumanBodyBones.Chest);
+                default: return (RightHandPosition + LeftHandPosition) * 0.5f;
             }
-            return (RightHandPosition + LeftHandPosition) * 0.5f;
         }
 
         protected float AreaMult => FighterUtil.AreaMult(gameObject);

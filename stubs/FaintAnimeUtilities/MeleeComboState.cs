@@ -16,7 +16,7 @@ namespace FaintAnimeUtilities
     }
 
     // Plays Swings in turn while the key is held (wrapping after the last). Each swing lunges along the
-    // aim (speed fading to zero at its first hit), hits at its hit times, pauses and shakes on a hit,
+    // aim (speed fading to zero at its first hit; none when an enemy is already close), hits at its hit times, pauses and shakes on a hit,
     // and after its last hit + comboWindow starts the next swing if the key is still held, else ends.
     public class MeleeComboState : FighterSkillState
     {
@@ -81,6 +81,8 @@ namespace FaintAnimeUtilities
             lungeDir = AimDirectionFlat;
             FaceAim();
             lungeSpeed = characterMotor && characterMotor.isGrounded ? LungeSpeedGrounded : LungeSpeedAir;
+            // No lunge when an enemy is already well inside the swing's reach.
+            if (FindEnemies(new[] { HitCenter() }, swing.radius * 0.5f).Count > 0) lungeSpeed = 0f;
 
             var fx = Survivor?.MeleeSwingEffect;
             if (fx) FighterUtil.SpawnLocal(fx, HitCenter(), Quaternion.LookRotation(lungeDir), 1f, transform);
