@@ -103,6 +103,13 @@ namespace BrolyExample
         // its SettingChanged.
         bool Setting(string section, string key, string value)
         {
+            var onPage = FighterSettings.Find(section, key);
+            if (onPage != null)
+            {
+                onPage.Set(value);
+                output.WriteLine($"setting: {section} / {key} = {onPage.Value}");
+                return true;
+            }
             foreach (var info in Chainloader.PluginInfos.Values)
             {
                 var entry = info.Instance.Config.Keys.FirstOrDefault(d => d.Section == section && d.Key == key);

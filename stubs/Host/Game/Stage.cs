@@ -177,6 +177,7 @@ public static class GameAssets
         body.baseMaxHealth = champion ? 2500f : 400f;
         body.levelMaxHealth = champion ? 750f : 120f;
         body.baseArmor = 0f;
+        body.baseRegen = body.levelRegen = 0f;
         go.AddComponent<HealthComponent>();
         go.AddComponent<TeamComponent>();
         go.AddComponent<KinematicCharacterController.KinematicCharacterMotor>();
