@@ -28,6 +28,7 @@ namespace BrolyExample
         public void Start(string pluginFolder)
         {
             if (!Chainloader.PluginInfos.ContainsKey("com.Vellarix.Broly")) Chainloader.LoadFrom(pluginFolder);
+            else { Host.Reset(); FighterTitleScreen.Show(); }   // back on the title screen, the stage unloaded
             var figure = FighterTitleScreen.Figure;
             output.WriteLine(figure
                 ? $"title screen: {figure.name} at {V(figure.transform.position)}, scale {F(figure.transform.localScale.x)}"

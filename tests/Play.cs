@@ -24,6 +24,7 @@ namespace BrolyMod.Tests
         public Play(params string[] lines)
         {
             Host.ThrowExceptions = true;
+            UnityEngine.Random.InitState(1);
             Session = new Session(Output);
             Session.Start(AppContext.BaseDirectory);
             Hits.Clear();

@@ -45,11 +45,11 @@ namespace FaintAnimeUtilities
         public float DamagePerSecondFor(float charge) => damagePerSecond + damagePerSecondPerCharge * (charge - 1f);
     }
 
-    // The charge. The beam can't fire before minChargeTime (the wind-up). With fireOnPress it fires at
-    // minChargeTime at charge pressCharge, held or not (a tap is enough; holding on keeps the fired beam
-    // going). Otherwise charge is 1 at minChargeTime and grows by ChargePerSecond x FormChargeSpeed while
-    // the key is held, up to MaxCharge; it fires on release (at minChargeTime at the earliest) or at full
-    // charge. Charging: chargeAnimation, chargeEffect at the hand position, chargeArmor, chargeSlowPercent.
+    // The charge. The beam can't fire before minChargeTime (the wind-up). Charge is 1 at minChargeTime
+    // (pressCharge with fireOnPress, so a tap fires at pressCharge) and grows by ChargePerSecond x
+    // FormChargeSpeed while the key is held, up to MaxCharge; it fires on release (at minChargeTime at the
+    // earliest) or at full charge, when holding on keeps the fired beam going. Charging: chargeAnimation,
+    // chargeEffect at the hand position, chargeArmor, chargeSlowPercent.
     public class BeamChargeState : FighterSkillState
     {
         public const float MaxCharge = 4f;
@@ -101,7 +101,7 @@ namespace FaintAnimeUtilities
             FaceAim();
             if (!IsSkillKeyDown()) released = true;
             if (fixedAge < s.minChargeTime) return;
-            if (!s.fireOnPress && !released && charge < MaxCharge)
+            if (!released && charge < MaxCharge)
             {
                 charge = Mathf.Min(MaxCharge, charge + ChargePerSecond * FormChargeSpeed * Time.fixedDeltaTime);
                 if (charge < MaxCharge) return;

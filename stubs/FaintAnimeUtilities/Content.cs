@@ -93,7 +93,6 @@ public static class FighterContent
         body.useGravity = false;
         go.AddComponent<SphereCollider>().radius = collisionRadius;
 
-        if (ghost && !ghost.GetComponent<ProjectileGhostController>()) ghost.AddComponent<ProjectileGhostController>();
         var controller = go.AddComponent<ProjectileController>();
         controller.ghostPrefab = ghost;
         controller.procCoefficient = 1f;
@@ -108,6 +107,7 @@ public static class FighterContent
         explosion.blastRadius = blastRadius;
         explosion.blastDamageCoefficient = 1f;
         explosion.blastProcCoefficient = 1f;
+        explosion.falloffModel = BlastAttack.FalloffModel.None;   // full damage across the blast
         explosion.lifetime = lifetime;
         explosion.destroyOnWorld = explodeOnWorld;
         explosion.destroyOnEnemy = explodeOnEnemy;

@@ -17,7 +17,7 @@ public class FighterMainState : GenericCharacterMain
     EnergyController energy;
     FighterIdentity identity;
     float jumpHeld, transformHeld = -1f, revertHeld = -1f, stepTimer;
-    bool transformFired, revertFired;
+    bool transformFired, revertFired, kiSpent;
 
     FighterAudio Audio => identity && identity.Survivor != null ? identity.Survivor.AudioOrEmpty : new FighterAudio();
 
@@ -59,12 +59,13 @@ public class FighterMainState : GenericCharacterMain
         float dt = Time.fixedDeltaTime;
         bool jumpDown = inputBank.jump.down;
         jumpHeld = jumpDown ? jumpHeld + dt : 0f;
+        if (!jumpDown) kiSpent = false;   // flight that ran out of Ki waits for a new press
         bool grounded = characterMotor.isGrounded;
         bool hasKi = energy && energy.Current > 0f;
 
         if (!flight.IsFlying)
         {
-            if (jumpDown && !grounded && jumpHeld >= FlightHoldDelay && hasKi) flight.StartFlight();
+            if (jumpDown && !grounded && jumpHeld >= FlightHoldDelay && hasKi && !kiSpent) flight.StartFlight();
             return;
         }
         if (!jumpDown || grounded || !hasKi)
@@ -73,6 +74,7 @@ public class FighterMainState : GenericCharacterMain
             return;
         }
         energy.Add(-flight.DrainPerSecond * dt);
+        if (energy.Current <= 0f) { kiSpent = true; flight.StopFlight(); return; }
         flight.SetBoost(characterBody && characterBody.isSprinting);
 
         // No gravity: climb or sink along the aim while moving forward, otherwise hover.

@@ -359,8 +359,23 @@ namespace FaintAnimeUtilities
                 characterMotor.velocity.y *= 1f - Mathf.Clamp01(HoverDamping * Time.fixedDeltaTime);
         }
 
+        // A follow-up state a skill state sets without an activator inherits the key that started that one.
+        private static FighterSkillState justExited;
+        private static float justExitedAt;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            var before = justExited;
+            justExited = null;
+            if (before != null && before.outer == outer && justExitedAt == Time.fixedTime
+                && activatorSlot == SkillSlot.None && activatorKey == KeyCode.None) CopyActivator(before, this);
+        }
+
         public override void OnExit()
         {
+            justExited = this;
+            justExitedAt = Time.fixedTime;
             gravityOff = hovering = false;
             ApplyGravity();
             if (armorAdded != 0f && characterBody)

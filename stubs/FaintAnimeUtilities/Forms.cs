@@ -102,6 +102,7 @@ public class EnergyController : MonoBehaviour
     public float baseMax = 100f, maxPerLevel, regenPerSecond = 1f;
     CharacterBody body;
     FormController forms;
+    EntityStateMachine bodyMachine;
 
     public float Current { get; private set; }
     public float Max => baseMax + maxPerLevel * Mathf.Max(0f, (body ? body.level : 1f) - 1f);
@@ -119,7 +120,9 @@ public class EnergyController : MonoBehaviour
         get
         {
             var form = forms ? forms.CurrentForm : null;
-            return form != null ? form.energyDrainPerSecond : 0f;
+            // The drain waits while a full transformation plays.
+            if (form == null || (bodyMachine && bodyMachine.state is FighterTransformState)) return 0f;
+            return form.energyDrainPerSecond;
         }
     }
 
@@ -127,6 +130,7 @@ public class EnergyController : MonoBehaviour
     {
         body = GetComponent<CharacterBody>();
         forms = GetComponent<FormController>();
+        bodyMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
         Current = Max;
     }
 
@@ -159,6 +163,8 @@ public class FormController : MonoBehaviour
     Vector3 lastPosition;
     GameObject aura;
     uint auraSound;
+    string pendingVoice;
+    float voiceTimer;
     static bool hooked;
 
     public List<FormDef> Forms => forms;
@@ -236,7 +242,11 @@ public class FormController : MonoBehaviour
         }
 
         if (CurrentFormIndex > 0 && energy && energy.Current <= 0f) EnergyEmpty();
+        if (pendingVoice != null && (voiceTimer -= dt) <= 0f) { FighterUtil.PlayVoice(pendingVoice, gameObject); pendingVoice = null; }
     }
+
+    // A voice line at its own time, whether or not the state that asked for it still runs.
+    internal void VoiceAfter(string voice, float delay) { pendingVoice = string.IsNullOrEmpty(voice) ? null : voice; voiceTimer = delay; }
 
     // Empty Ki: a form that doesn't revert stays once its hold mastery is reached; otherwise drop to
     // energyEmptyForm when that form's hold mastery is reached, else to base.
@@ -348,11 +358,11 @@ public class FormController : MonoBehaviour
 }
 
 // The full transformation, the first time in a run: its animation and cinematic, the form switching at
-// the release time, the voice at its own time.
+// the release time, the voice at its own time (even after the animation has ended).
 public class FighterTransformState : BaseState
 {
     public FormDef form;
-    bool released, voiced;
+    bool released;
     FighterCinematicCamera cinematic;
 
     public override void OnEnter()
@@ -363,6 +373,8 @@ public class FighterTransformState : BaseState
         if (characterMotor) characterMotor.velocity = Vector3.zero;
         if (characterBody)
             characterBody.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, form.transformDurationFull + 0.2f);
+        var controller = GetComponent<FormController>();
+        if (controller) controller.VoiceAfter(form.transformVoiceFull, form.transformVoiceFullTime);
         if (form.transformCinematic != null)
             cinematic = FighterCinematicCamera.Play(characterBody, form.transformCinematic, characterDirection ? characterDirection.forward : transform.forward);
     }
@@ -380,11 +392,6 @@ public class FighterTransformState : BaseState
         if (form == null) return;
         if (characterMotor) characterMotor.velocity = Vector3.zero;
         if (!released && fixedAge >= form.transformReleaseTimeFull) Release();
-        if (!voiced && fixedAge >= form.transformVoiceFullTime)
-        {
-            voiced = true;
-            if (!string.IsNullOrEmpty(form.transformVoiceFull)) FighterUtil.PlayVoice(form.transformVoiceFull, gameObject);
-        }
         if (fixedAge >= form.transformDurationFull && isAuthority) outer.SetNextStateToMain();
     }
 

@@ -52,8 +52,9 @@ public class CharacterBody : MonoBehaviour
     public float aimTimer;   // while positive the body faces where it aims
     public bool hasEffectiveAuthority => true;
 
-    private readonly Dictionary<BuffIndex, int> buffs = new Dictionary<BuffIndex, int>();
-    private readonly List<(BuffIndex index, float left)> timedBuffs = new List<(BuffIndex, float)>();
+    // Live state, not copied by Instantiate (each body has its own buffs).
+    [NonSerialized] private readonly Dictionary<BuffIndex, int> buffs = new Dictionary<BuffIndex, int>();
+    [NonSerialized] private readonly List<(BuffIndex index, float left)> timedBuffs = new List<(BuffIndex, float)>();
 
     private HealthComponent _health; private CharacterMotor _motor; private InputBankTest _input; private SkillLocator _skills;
     private TeamComponent _team; private ModelLocator _model; private Rigidbody _rigidbody; private CharacterDirection _direction;

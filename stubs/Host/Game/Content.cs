@@ -136,6 +136,23 @@ namespace RoR2
             if (body) { body.master = this; body.isPlayerControlled = playerControlled; }
             return body;
         }
+
+        // Experience from kills raises the body's level: level n needs 10 x n x (n - 1) in all.
+        public float experience;
+        public void GiveExperience(float amount)
+        {
+            experience += amount;
+            if (body) body.level = Mathf.Floor((1f + Mathf.Sqrt(1f + 0.4f * experience)) / 2f);
+        }
+
+        // A kill rewards the killer's master: 20 experience a victim level, five times that for a champion.
+        internal static void OnDeath(DamageReport report)
+        {
+            var killer = report.attackerBody;
+            var victim = report.victimBody;
+            if (!killer || !victim || !killer.master || killer.master.teamIndex == TeamComponent.GetObjectTeam(victim.gameObject)) return;
+            killer.master.GiveExperience(20f * victim.level * (victim.isChampion ? 5f : 1f));
+        }
     }
 }
 

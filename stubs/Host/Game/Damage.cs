@@ -165,7 +165,7 @@ public class SetStateOnHurt : MonoBehaviour
         var machine = Machine;
         var health = GetComponent<HealthComponent>();
         if (!machine || (health && !health.alive)) return;
-        if (machine.state is StunState stun && machine.nextState == null)
+        if ((machine.nextState ?? machine.state) is StunState stun)   // a stun running or about to start is lengthened
         {
             stun.stunDuration = Mathf.Max(stun.stunDuration, stun.fixedAge + duration);
             return;

@@ -120,14 +120,16 @@ namespace RoR2
 
             bool wasGrounded = isGrounded;
             bool grounded = false;
-            if (kcm.GroundSolvingActivated && kcm.ungroundTimer <= 0f && velocity.y <= 0.01f)
+            if (kcm.GroundSolvingActivated && velocity.y <= 0.01f)
             {
                 float snap = wasGrounded ? 0.3f : 0.02f;
                 float up = 1f + Mathf.Max(0f, start.y - pos.y);
                 if (FindGround(pos + Vector3.up * up, up + snap, out float groundY) && groundY >= pos.y - snap)
                 {
                     pos.y = groundY;
-                    grounded = true;
+                    // Forced off the ground it still stops on the floor, but does not stand on it yet.
+                    grounded = kcm.ungroundTimer <= 0f;
+                    if (!grounded && velocity.y < 0f) velocity.y = 0f;
                 }
             }
             transform.position = pos;

@@ -128,8 +128,9 @@ public class ProjectileSimple : MonoBehaviour
 }
 
 // Each tick checks the path flown since the last tick against the world and enemy hurtboxes, using its
-// SphereCollider's radius (no collider, no contact); explodes on contact (per destroyOnWorld /
-// destroyOnEnemy) or when its lifetime runs out.
+// SphereCollider's radius (no collider, no contact; a world surface counts only while it moves into it, not
+// along or away from one it already touches); explodes on contact (per destroyOnWorld / destroyOnEnemy) or
+// when its lifetime runs out.
 public class ProjectileImpactExplosion : MonoBehaviour
 {
     public GameObject impactEffect;
@@ -157,17 +158,17 @@ public class ProjectileImpactExplosion : MonoBehaviour
             for (int i = 1; i <= steps; i++)
             {
                 Vector3 p = Vector3.Lerp(from, now, (float)i / steps);
-                if ((destroyOnWorld && TouchesWorld(p, r)) || (destroyOnEnemy && TouchesEnemy(p, r))) { Detonate(p); return; }
+                if ((destroyOnWorld && TouchesWorld(Vector3.Lerp(from, now, (float)(i - 1) / steps), p, r)) || (destroyOnEnemy && TouchesEnemy(p, r))) { Detonate(p); return; }
             }
         }
         age += Time.fixedDeltaTime;
         if (age >= lifetime) Detonate(now);
     }
 
-    private bool TouchesWorld(Vector3 p, float r)
+    private bool TouchesWorld(Vector3 before, Vector3 p, float r)
     {
         foreach (var c in Physics.OverlapSphere(p, r, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-            if (!c.transform.IsChildOf(transform)) return true;
+            if (!c.transform.IsChildOf(transform) && Vector3.Distance(c.ClosestPoint(p), p) < Vector3.Distance(c.ClosestPoint(before), before) - 0.0001f) return true;
         return false;
     }
 

@@ -37,7 +37,7 @@ public static class Stage
         enemies.Clear(); held.Clear();
         EffectManager.Spawned.Clear(); RoR2.Projectile.ProjectileManager.Fired.Clear();
         aim = Vector3.forward; move = Vector3.zero;
-        if (!hooked) { hooked = true; Host.BeforeFixedUpdate += PushInput; }
+        if (!hooked) { hooked = true; Host.BeforeFixedUpdate += PushInput; GlobalEventManager.onCharacterDeathGlobal += CharacterMaster.OnDeath; }
 
         Ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
         var box = Ground.AddComponent<BoxCollider>();
