@@ -36,6 +36,8 @@ namespace BrolyMod.Tests
             var p = Start(true, "wait 16");
             p.Run(Up, "wait 1");
             Assert.Equal(("BASE", "FighterTransformState"), (Form(p), State(p)));   // the full transform, released at 2.5 s
+            var animator = p.Broly.modelLocator.modelTransform.GetComponent<Animator>();
+            Assert.Equal("Transform_Full", animator.GetCurrentStateName(animator.GetLayerIndex("Body")));
             p.Run("wait 2");
             Assert.Equal("SUPSSJ", Form(p));
             Assert.True(Posted("Play_Broly_Transform_SUPSSJ") && Named("TransformBurst_SUPSSJ").Length == 1);

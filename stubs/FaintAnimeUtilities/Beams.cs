@@ -67,13 +67,8 @@ namespace FaintAnimeUtilities
         public override void OnEnter()
         {
             base.OnEnter();
-            allowHover = true;
             var s = Settings;
-            if (s == null)
-            {
-                if (isAuthority) outer.SetNextStateToMain();
-                return;
-            }
+            if (!BeamStart(s)) return;
             charge = s.fireOnPress ? Mathf.Max(1f, s.pressCharge) : 1f;
             PlayAnim(s.chargeAnimLayer, s.chargeAnimation, 0.1f);
             AddArmor(s.chargeArmor);
@@ -107,11 +102,6 @@ namespace FaintAnimeUtilities
                 if (charge < MaxCharge) return;
             }
             var fire = CreateFireState();
-            if (fire == null)
-            {
-                outer.SetNextStateToMain();
-                return;
-            }
             fire.chargeMult = charge;
             CopyActivator(this, fire);
             handedOver = true;
@@ -152,13 +142,8 @@ namespace FaintAnimeUtilities
         public override void OnEnter()
         {
             base.OnEnter();
-            allowHover = true;
             var s = Settings;
-            if (s == null)
-            {
-                if (isAuthority) outer.SetNextStateToMain();
-                return;
-            }
+            if (!BeamStart(s)) return;
             dir = AimDirection;
             PlayAnim(s.fireAnimLayer, s.fireAnimation, 0.05f);
             if (isAuthority && !s.moveWhileFiring) StopMovement();

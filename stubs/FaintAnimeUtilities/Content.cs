@@ -13,8 +13,6 @@ namespace FaintAnimeUtilities;
 // A power-up the transform key activates when held (e.g. rage).
 public interface IStackablePowerUp
 {
-    bool IsActive { get; }
-    bool CanActivate { get; }
     void AuthorityTryActivate();
 }
 
@@ -24,10 +22,10 @@ public interface IAreaBoost
     float AreaMultiplier { get; }
 }
 
-// Effect: plays on the object; Voice: a voice line; Seated: stays where it was played.
-public enum FighterSoundKind { Effect, Voice, Seated }
+// Effect: plays on the object; Seated: stays where it was played.
+public enum FighterSoundKind { Effect, Seated }
 
-public enum HandPosition { RightHand, LeftHand, BothHands, Chest, Center, Head }
+public enum HandPosition { Chest, Center }
 
 public static class FighterContent
 {
@@ -47,7 +45,6 @@ public static class FighterContent
         buff.buffColor = color;
         buff.canStack = canStack;
         buff.isHidden = isHidden;
-        buff.isDebuff = false;
         ContentAddition.AddBuffDef(buff);
         return buff;
     }
@@ -149,20 +146,17 @@ public static class FighterCrater
         return false;
     }
 
-    public static void SpawnLocal(Vector3 position, Vector3 normal, float size, Style style) => Spawn(position, normal, size, style);
-
-    // One player hosting: the server's crater is the one everybody sees.
-    public static void SpawnNetworked(Vector3 position, Vector3 normal, float size, Style style) => Spawn(position, normal, size, style);
-
-    static GameObject Spawn(Vector3 position, Vector3 normal, float size, Style style)
+    public static void SpawnLocal(Vector3 position, Vector3 normal, float size, Style style)
     {
-        if (style == null || !style.prefab || size <= 0f) return null;
+        if (style == null || !style.prefab || size <= 0f) return;
         if (normal.sqrMagnitude < 0.01f) normal = Vector3.up;
         var crater = Object.Instantiate(style.prefab, position, Quaternion.FromToRotation(Vector3.up, normal.normalized));
         crater.transform.localScale = style.prefab.transform.localScale * size;
         if (style.lifetime > 0f) Object.Destroy(crater, style.lifetime);
-        return crater;
     }
+
+    // One player hosting: the server's crater is the one everybody sees.
+    public static void SpawnNetworked(Vector3 position, Vector3 normal, float size, Style style) => SpawnLocal(position, normal, size, style);
 }
 
 // Makes a crater on the ground under an effect when it spawns (size = effect scale x sizeMult).
@@ -224,21 +218,6 @@ public class FighterCameraShake : MonoBehaviour
     public List<Shake> Shakes { get; private set; } = new List<Shake>();
 
     void Awake() => Shakes = new List<Shake>();
-
-    // The strongest live shake now, fading out over its duration.
-    public float Amplitude
-    {
-        get
-        {
-            float a = 0f;
-            foreach (var s in Shakes)
-            {
-                float t = Time.time - s.start;
-                if (t >= 0f && t < s.duration) a = Mathf.Max(a, s.amplitude * (1f - t / s.duration));
-            }
-            return a;
-        }
-    }
 
     public static void Record(CameraRigController rig, Vector3 position, float amplitude, float duration, float frequency)
     {

@@ -25,7 +25,6 @@ public class FaintAnimeUtilitiesPlugin : BaseUnityPlugin
     // Usable before Awake (tests, a body built without the loader): bound then in a config of its own.
     public static ConfigEntry<KeyCode> TransformKey { get { if (transformKey == null) Bind(Fallback); return transformKey; } }
     public static ConfigEntry<bool> FullCutscenes { get { if (fullCutscenes == null) Bind(Fallback); return fullCutscenes; } }
-    public static FaintAnimeUtilitiesPlugin Instance { get; private set; }
 
     internal static ManualLogSource Log => log ?? (log = new ManualLogSource("FaintAnimeUtilities"));
 
@@ -41,7 +40,6 @@ public class FaintAnimeUtilitiesPlugin : BaseUnityPlugin
 
     void Awake()
     {
-        Instance = this;
         log = Logger;
         Bind(Config);
         FormController.HookStats();

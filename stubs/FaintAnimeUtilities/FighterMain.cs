@@ -32,7 +32,7 @@ public class FighterMainState : GenericCharacterMain
 
     public override void OnExit()
     {
-        if (flight && flight.IsFlying) flight.StopFlight();
+        if (flight) flight.StopFlight();
         base.OnExit();
     }
 

@@ -91,21 +91,22 @@ namespace FaintAnimeUtilities
             return characterBody ? characterBody.corePosition : transform.position;
         }
 
-        // Where a hand-anchored effect or beam sits; Center and BothHands are between the hands.
+        // Where a hand-anchored effect or beam sits; Center is between the hands.
         internal Vector3 HandPoint(HandPosition where)
         {
-            switch (where)
-            {
-                case HandPosition.RightHand: return RightHandPosition;
-                case HandPosition.LeftHand: return LeftHandPosition;
-                case HandPosition.Head: return BonePosition(HumanBodyBones.Head);
-                case HandPosition.Chest:
-                    var a = Animator;
-                    var t = a ? a.GetBoneTransform(HumanBodyBones.Chest) : null;
-                    if (!t && a) t = a.GetBoneTransform(HumanBodyBones.UpperChest);
-                    return t ? t.position : BonePosition(HumanBodyBones.Chest);
-                default: return (RightHandPosition + LeftHandPosition) * 0.5f;
-            }
+            if (where != HandPosition.Chest) return (RightHandPosition + LeftHandPosition) * 0.5f;
+            var a = Animator;
+            var t = a ? a.GetBoneTransform(HumanBodyBones.Chest) : null;
+            if (!t && a) t = a.GetBoneTransform(HumanBodyBones.UpperChest);
+            return t ? t.position : BonePosition(HumanBodyBones.Chest);
+        }
+
+        // A beam state hovers; without settings it ends at once (false).
+        internal bool BeamStart(BeamSettings s)
+        {
+            allowHover = true;
+            if (s == null && isAuthority) outer.SetNextStateToMain();
+            return s != null;
         }
 
         protected float AreaMult => FighterUtil.AreaMult(gameObject);

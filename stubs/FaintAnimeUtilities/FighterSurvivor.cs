@@ -313,13 +313,12 @@ public class FighterIdentity : MonoBehaviour
     bool wasAlive = true;
 
     public FighterSurvivor Survivor => survivor;
-    public int SkinIndex => skinIndex;
     public FighterSkin Skin
     {
         get
         {
             var skins = survivor != null ? survivor.Skins : null;
-            return skins != null && skins.Length > 0 ? skins[Mathf.Clamp(SkinIndex, 0, skins.Length - 1)] : null;
+            return skins != null && skins.Length > 0 ? skins[Mathf.Clamp(skinIndex, 0, skins.Length - 1)] : null;
         }
     }
 
@@ -375,7 +374,7 @@ public class FighterSkillDef : SkillDef
     {
         base.OnExecute(skill);
         var e = Energy(skill);
-        if (e && energyCost > 0f) e.TrySpend(energyCost);
+        if (e) e.TrySpend(energyCost);
     }
 
     public override EntityState InstantiateNextState(GenericSkill skill)

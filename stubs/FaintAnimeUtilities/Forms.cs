@@ -5,7 +5,6 @@ using EntityStates;
 using R2API;
 using RoR2;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace FaintAnimeUtilities;
 
@@ -168,7 +167,7 @@ public class FormController : MonoBehaviour
     static bool hooked;
 
     public List<FormDef> Forms => forms;
-    public FormDef CurrentForm => forms != null && forms.Count > 0 ? forms[Mathf.Clamp(index, 0, forms.Count - 1)] : null;
+    public FormDef CurrentForm => forms != null && forms.Count > 0 ? forms[CurrentFormIndex] : null;
     public int CurrentFormIndex => forms != null && forms.Count > 0 ? Mathf.Clamp(index, 0, forms.Count - 1) : 0;
     public int CurrentStep => Mathf.Max(0, Lineup.IndexOf(CurrentForm));
     public float StillTime { get; private set; }

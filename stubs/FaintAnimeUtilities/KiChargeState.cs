@@ -1,6 +1,5 @@
 // Stand-in for the helper library FaintAnimeUtilities (small working replacement): KiChargeState, hold to
 // refill Ki with the charge aura and sounds.
-using EntityStates;
 using UnityEngine;
 
 namespace FaintAnimeUtilities

@@ -54,10 +54,9 @@ public class FighterHud : MonoBehaviour
     }
 }
 
-// Model-side presentation: body tilt, straining pose, camera zoom/rise/held height, bone positions.
+// Model-side presentation: body tilt, straining pose, camera zoom/rise/held height.
 public class FighterModelController : MonoBehaviour
 {
-    CharacterBody body;
     ModelLocator locator;
     Vector3 tiltDirection;
     float tiltAmount;
@@ -72,7 +71,6 @@ public class FighterModelController : MonoBehaviour
 
     void Awake()
     {
-        body = GetComponent<CharacterBody>();
         locator = GetComponent<ModelLocator>();
     }
 
@@ -97,13 +95,6 @@ public class FighterModelController : MonoBehaviour
     public void SetCameraRise(float rise) => CameraRise = rise;
     public void HoldCameraHeight(float groundY) => HeldCameraHeight = groundY;
     public void ReleaseCameraHeight() => HeldCameraHeight = null;
-
-    public Vector3 BonePosition(HumanBodyBones bone)
-    {
-        var animator = Animator;
-        var t = animator ? animator.GetBoneTransform(bone) : null;
-        return t ? t.position : (body ? body.corePosition : transform.position + Vector3.up);
-    }
 
     void LateUpdate()
     {
@@ -314,11 +305,9 @@ public static class FighterSettings
                 config.BoxedValue = on;
                 return;
             }
-            if (current is string) { config.BoxedValue = text; return; }
             float v = Mathf.Clamp(ParseNumber(text), min, max);
             if (step > 0f) v = Mathf.Clamp(min + Mathf.Round((v - min) / step) * step, min, max);
-            if (current is int) config.BoxedValue = Mathf.RoundToInt(v);
-            else config.BoxedValue = Convert.ChangeType(v, current.GetType(), CultureInfo.InvariantCulture);
+            config.BoxedValue = Mathf.RoundToInt(v);
         }
 
         static float ParseNumber(string text) => float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);

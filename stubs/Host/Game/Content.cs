@@ -11,7 +11,6 @@ namespace RoR2
     public static class BodyCatalog
     {
         internal static readonly List<GameObject> list = new List<GameObject>();
-        public static IReadOnlyList<GameObject> allBodyPrefabs => list;
 
         // Registered bodies first, then the game's own ("Prefabs/CharacterBodies/<name>").
         public static GameObject FindBodyPrefab(string bodyName)
@@ -31,23 +30,17 @@ namespace RoR2
         public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public bool hidden;
     }
 
     public static class SurvivorCatalog
     {
         internal static readonly List<SurvivorDef> list = new List<SurvivorDef>();
-        public static IEnumerable<SurvivorDef> allSurvivorDefs => list;
-        public static SurvivorDef FindSurvivorDef(string cachedName) => list.Find(s => s && s.cachedName == cachedName);
     }
 
     public static class SkillCatalog
     {
         internal static readonly List<SkillDef> skills = new List<SkillDef>();
         internal static readonly List<SkillFamily> families = new List<SkillFamily>();
-        public static IReadOnlyList<SkillDef> allSkillDefs => skills;
-        public static IReadOnlyList<SkillFamily> allSkillFamilies => families;
-        public static SkillDef FindSkillDef(string skillName) => skills.Find(s => s && s.skillName == skillName);
     }
 
     public static class EntityStateCatalog
@@ -121,8 +114,6 @@ namespace RoR2
         private CharacterBody body;
 
         public CharacterBody GetBody() => body;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
-        public bool hasBody => body;
 
         // Makes the body from bodyPrefab, on this master's team.
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
@@ -252,9 +243,6 @@ namespace RoR2.Orbs
 {
     public abstract class Orb
     {
-        public Vector3 origin;
-        public HurtBox target;
-        public float duration;
     }
 }
 
@@ -262,8 +250,6 @@ namespace RoR2.Achievements
 {
     public abstract class BaseAchievement
     {
-        public virtual void OnInstall() { }
-        public virtual void OnUninstall() { }
     }
 }
 

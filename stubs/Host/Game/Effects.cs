@@ -10,10 +10,8 @@ public class EffectData
     public Vector3 origin;
     public Quaternion rotation = Quaternion.identity;
     public float scale = 1f;
-    public Color32 color = new Color32(255, 255, 255, 255);
     public GameObject rootObject;
     public EffectData Clone() => (EffectData)MemberwiseClone();
-    public void SetNetworkedObjectReference(GameObject networkedObject) => rootObject = networkedObject;
 }
 
 public class EffectComponent : MonoBehaviour

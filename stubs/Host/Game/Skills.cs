@@ -56,7 +56,6 @@ namespace RoR2.Skills
         public struct Variant
         {
             public SkillDef skillDef;
-            public ViewablesCatalog.Node viewableNode;
         }
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
@@ -67,15 +66,6 @@ namespace RoR2.Skills
 namespace RoR2
 {
     public enum SkillSlot { None = -1, Primary, Secondary, Utility, Special }
-
-    public static class ViewablesCatalog
-    {
-        public class Node
-        {
-            public string name; public bool isFolder; public Node parent;
-            public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; }
-        }
-    }
 
     public class GenericSkill : MonoBehaviour
     {
@@ -93,7 +83,6 @@ namespace RoR2
         public EntityStateMachine stateMachine => skillDef ? EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName) : null;
         public int maxStock => skillDef ? skillDef.GetMaxStock(this) : 0;
         public float finalRechargeInterval => skillDef ? Mathf.Max(0f, skillDef.GetRechargeInterval(this) * cooldownScale) : 0f;
-        public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
 
         private bool stocked;
@@ -114,7 +103,6 @@ namespace RoR2
             startedState = null;
         }
 
-        public bool IsReady() => skillDef && skillDef.IsReady(this);
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
         public bool ExecuteIfReady()
         {
@@ -122,7 +110,6 @@ namespace RoR2
             skillDef.OnExecute(this);
             return true;
         }
-        public void Reset() { stock = maxStock; rechargeStopwatch = 0f; }
 
         private void FixedUpdate()
         {
@@ -148,31 +135,15 @@ namespace RoR2
         public struct PassiveSkill
         {
             public bool enabled;
-            public string skillNameToken, skillDescriptionToken, keywordToken;
+            public string skillNameToken, skillDescriptionToken;
             public Sprite icon;
         }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
 
         public GenericSkill GetSkill(SkillSlot slot) => slot switch
         {
             SkillSlot.Primary => primary, SkillSlot.Secondary => secondary, SkillSlot.Utility => utility, SkillSlot.Special => special, _ => null
         };
-
-        public SkillSlot FindSkillSlot(GenericSkill skill)
-        {
-            if (!skill) return SkillSlot.None;
-            if (skill == primary) return SkillSlot.Primary;
-            if (skill == secondary) return SkillSlot.Secondary;
-            if (skill == utility) return SkillSlot.Utility;
-            return skill == special ? SkillSlot.Special : SkillSlot.None;
-        }
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (var skill in allSkills) if (skill.skillName == skillName) return skill;
-            return null;
-        }
     }
 }

@@ -7,14 +7,11 @@ namespace UnityEngine;
 
 public enum HumanBodyBones
 {
-    Hips = 0, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
-    LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-    LeftToes, RightToes, LeftEye, RightEye, Jaw, UpperChest = 54, LastBone = 55
+    Chest = 8, RightShoulder = 12, LeftLowerArm = 15, RightLowerArm = 16, LeftHand = 17, RightHand = 18, UpperChest = 54, LastBone = 55
 }
 
 public class Animator : Behaviour
 {
-    public float speed = 1f;
     [NonSerialized] readonly List<string> layers = new List<string> { "Base Layer" };
     [NonSerialized] readonly Dictionary<int, string> states = new Dictionary<int, string>();
     [NonSerialized] readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
@@ -26,23 +23,14 @@ public class Animator : Behaviour
         return layers.IndexOf(layerName);
     }
     public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => states[Math.Max(0, layer)] = stateName;
-    public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) => Play(stateName, layer);
     public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Play(stateName, layer);
     // Host-side: the state last played on that layer (null when none).
     public string GetCurrentStateName(int layer) => states.TryGetValue(Math.Max(0, layer), out var s) ? s : null;
 
     T Get<T>(string name) => parameters.TryGetValue(name, out var v) && v is T t ? t : default;
     public void SetFloat(string name, float value) => parameters[name] = value;
-    // Damped: a first-order filter toward the value with time constant dampTime.
-    public void SetFloat(string name, float value, float dampTime, float deltaTime) =>
-        parameters[name] = dampTime <= 0f ? value : GetFloat(name) + (value - GetFloat(name)) * (1f - (float)Math.Exp(-deltaTime / dampTime));
     public float GetFloat(string name) => Get<float>(name);
-    public void SetInteger(string name, int value) => parameters[name] = value;
-    public int GetInteger(string name) => Get<int>(name);
     public void SetBool(string name, bool value) => parameters[name] = value;
-    public bool GetBool(string name) => Get<bool>(name);
-    public void SetTrigger(string name) => parameters[name] = true;
-    public void ResetTrigger(string name) => parameters[name] = false;
 
     public Transform GetBoneTransform(HumanBodyBones humanBoneId) =>
         humanBoneId == HumanBodyBones.LastBone ? null : gameObject.Tree(true).Skip(1).FirstOrDefault(g => g.name == humanBoneId.ToString())?.transform;

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine.Rendering;
 
 namespace UnityEngine;
 
@@ -18,9 +17,6 @@ public sealed class Shader : Object
     internal readonly Dictionary<string, object> properties;
     Shader(string name, Dictionary<string, object> props) { this.name = name; properties = props; }
 
-    // Host-side: declares a shader with exactly these properties (no defaults), found afterwards by Find(name).
-    public static Shader Create(string name, params string[] properties) =>
-        known[name] = new Shader(name, properties.ToDictionary(p => p, p => (object)null));
     // Any named shader exists here; an undeclared one has the standard properties.
     public static Shader Find(string name)
     {
@@ -39,8 +35,6 @@ public class Material : Object
     public Material(Material source) { name = source.name; CopyPropertiesFromMaterial(source); }
     internal override void OnCloned() => values = new Dictionary<string, object>(values);
     public Shader shader { get => m_Shader; set => m_Shader = value; }
-    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
     public bool HasProperty(string name) => values.ContainsKey(name) || (m_Shader && m_Shader.HasProperty(name));
     T Get<T>(string name) => (values.TryGetValue(name, out var v) || (m_Shader && m_Shader.properties.TryGetValue(name, out v))) && v is T t ? t : default;
     public Color GetColor(string name) => Get<Color>(name);
@@ -56,7 +50,7 @@ public class Material : Object
     }
 }
 
-public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+public enum TextureFormat { RGBA32 = 4 }
 
 public class Texture : Object
 {
@@ -68,19 +62,15 @@ public sealed class Texture2D : Texture
 {
     Color[] pixels;
     static Texture2D white;
-    public TextureFormat format { get; }
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
     {
-        this.width = width; this.height = height; format = textureFormat;
+        this.width = width; this.height = height;
         pixels = new Color[Math.Max(0, width * height)];
     }
     public static Texture2D whiteTexture => white ? white : (white = Filled(Color.white));
     static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); return t; }
-    // Coordinates wrap around (the default repeat mode).
-    public Color GetPixel(int x, int y) => pixels[((y % height + height) % height) * width + (x % width + width) % width];
     public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-    public Color[] GetPixels() => (Color[])pixels.Clone();
     public void SetPixels(Color[] colors) { if (colors.Length != pixels.Length) throw new ArgumentException("Array size must match the texture size"); pixels = (Color[])colors.Clone(); }
     public void Apply() { }
 }
@@ -101,7 +91,6 @@ public sealed class Mesh : Object
     int[] m_Triangles = new int[0];
     public Bounds bounds { get; set; }
     public bool isReadable => true;
-    public int vertexCount => m_Vertices.Length;
     public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])value.Clone(); }
     public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])value.Clone(); }
     public int[] triangles { get => (int[])m_Triangles.Clone(); set { m_Triangles = (int[])value.Clone(); RecalculateBounds(); } }
@@ -139,17 +128,6 @@ public sealed class Mesh : Object
 public sealed class MeshFilter : Component
 {
     public Mesh sharedMesh;
-    [NonSerialized] Mesh instance;
-    public Mesh mesh
-    {
-        get
-        {
-            if (!sharedMesh) return null;
-            if (instance != sharedMesh) { instance = Instantiate(sharedMesh); instance.name = sharedMesh.name + " Instance"; sharedMesh = instance; }
-            return instance;
-        }
-        set => sharedMesh = value;
-    }
 }
 
 public class Renderer : Component
@@ -159,15 +137,12 @@ public class Renderer : Component
     [NonSerialized] HashSet<Material> instances = new HashSet<Material>();
     Bounds? m_LocalBounds;
     public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-    public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-    public bool receiveShadows = true;
-    public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? new Material[0]).Clone(); }
     public Material sharedMaterial
     {
         get => m_Materials.Length > 0 ? m_Materials[0] : null;
         set { if (m_Materials.Length == 0) m_Materials = new Material[1]; else m_Materials = (Material[])m_Materials.Clone(); m_Materials[0] = value; }
     }
-    // Reading material(s) gives this renderer its own copies, named "<name> (Instance)".
+    // Reading material gives this renderer its own copy, named "<name> (Instance)".
     Material Own(int i)
     {
         var m = m_Materials[i];
@@ -177,11 +152,6 @@ public class Renderer : Component
         return m_Materials[i] = copy;
     }
     public Material material { get => m_Materials.Length > 0 ? Own(0) : null; set => sharedMaterial = value; }
-    public Material[] materials
-    {
-        get { for (int i = 0; i < m_Materials.Length; i++) Own(i); return (Material[])m_Materials.Clone(); }
-        set => sharedMaterials = value;
-    }
     internal virtual Bounds MeshBounds => default;
     internal virtual Transform BoundsSpace => transform;
     public Bounds localBounds { get => m_LocalBounds ?? MeshBounds; set => m_LocalBounds = value; }
@@ -193,7 +163,7 @@ public class MeshRenderer : Renderer
     internal override Bounds MeshBounds { get { var f = GetComponent<MeshFilter>(); return f && f.sharedMesh ? f.sharedMesh.bounds : default; } }
 }
 
-public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+public enum SkinQuality { Auto = 0 }
 
 public class SkinnedMeshRenderer : Renderer
 {

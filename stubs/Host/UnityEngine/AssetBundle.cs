@@ -11,7 +11,6 @@ public sealed class AssetBundle : Object
 {
     static readonly Dictionary<string, AssetBundle> loaded = new Dictionary<string, AssetBundle>();
     readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
-    string path;
 
     // A file already loaded (and not unloaded) gives the same bundle again.
     public static AssetBundle LoadFromFile(string path)
@@ -19,7 +18,7 @@ public sealed class AssetBundle : Object
         string full = Path.GetFullPath(path);
         if (loaded.TryGetValue(full, out var b) && b) return b;
         if (!File.Exists(full)) { Debug.LogError($"Unable to open archive file: {path}"); return null; }
-        b = new AssetBundle { name = Path.GetFileName(full), path = full };
+        b = new AssetBundle { name = Path.GetFileName(full) };
         b.Parse(File.ReadAllLines(full));
         return loaded[full] = b;
     }
@@ -94,19 +93,11 @@ public sealed class AssetBundle : Object
 
     static string Key(string name) => Path.GetFileNameWithoutExtension(name ?? "");
     public bool Contains(string name) => assets.ContainsKey(Key(name));
-    public string[] GetAllAssetNames() => assets.Keys.Select(k => k.ToLowerInvariant()).ToArray();
-    public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
     public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
     public Object LoadAsset(string name, Type type)
     {
         if (!assets.TryGetValue(Key(name), out var a) || !a) return null;
         if (type.IsInstanceOfType(a)) return a;
         return a is GameObject g && typeof(Component).IsAssignableFrom(type) ? g.GetComponent(type) : null;
-    }
-        public void Unload(bool unloadAllLoadedObjects)
-    {
-        if (unloadAllLoadedObjects) foreach (var a in assets.Values) DestroyImmediate(a);
-        loaded.Remove(path);
-        destroyed = true;
     }
 }

@@ -230,50 +230,35 @@ public enum KeyCode
     F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, RightShift = 303, LeftShift, RightControl, LeftControl, Mouse0 = 323, Mouse1
 }
 
-// Keyboard state set by the host; Down/Up hold for the whole frame after the change.
+// Keyboard state set by the host; Down holds for the whole frame after the change.
 public static class Input
 {
-    // Keys held, set by the host; Down/Up hold for the whole frame after the change.
     static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), before = new HashSet<KeyCode>();
     public static bool GetKey(KeyCode key) => held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => held.Contains(key) && !before.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && before.Contains(key);
     public static void SetKey(KeyCode key, bool down) { if (down) held.Add(key); else held.Remove(key); }
     internal static void EndFrame() { before.Clear(); before.UnionWith(held); }
     internal static void Clear() { held.Clear(); before.Clear(); }
 }
 
-public enum LogType { Error, Assert, Warning, Log, Exception }
+public enum LogType { Error, Warning, Exception }
 
 public static class Debug
 {
-    public static void Log(object message) => Emit(LogType.Log, message);
     public static void LogWarning(object message) => Emit(LogType.Warning, message);
     public static void LogError(object message) => Emit(LogType.Error, message);
-    public static void LogException(Exception e) => Emit(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace);
-    static void Emit(LogType type, object message, string stack = "")
+    public static void LogException(Exception e) => Emit(LogType.Exception, e.GetType().Name + ": " + e.Message);
+    static void Emit(LogType type, object message)
     {
         string text = message?.ToString() ?? "Null";
         Console.WriteLine($"[{type,-9}: Unity Log] {text}");
-        Application.Raise(text, stack, type);
     }
 }
 
-public static class Application
-{
-    public delegate void LogCallback(string condition, string stackTrace, LogType type);
-    public static event LogCallback logMessageReceived;
-    internal static void Raise(string text, string stack, LogType type) => logMessageReceived?.Invoke(text, stack ?? "", type);
-    public static bool isPlaying => true;
-}
-
-[AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-[AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
 [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public sealed class RequireComponent : Attribute
 {
-    public Type m_Type0, m_Type1;
+    public Type m_Type0;
     public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-    public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
 }

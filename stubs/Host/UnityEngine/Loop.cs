@@ -109,7 +109,6 @@ namespace GameHost
         public static readonly Dictionary<string, Func<UnityEngine.Object>> Factories = new Dictionary<string, Func<UnityEngine.Object>>();
         static readonly Dictionary<string, UnityEngine.Object> made = new Dictionary<string, UnityEngine.Object>();
         public static void Register(string key, Func<UnityEngine.Object> factory) { Factories[key] = factory; made.Remove(key); }
-        public static bool Contains(string key) => key != null && Factories.ContainsKey(key);
         public static T Load<T>(string key) where T : UnityEngine.Object => Load(key, typeof(T)) as T;
         public static UnityEngine.Object Load(string key, Type type)
         {
@@ -136,26 +135,22 @@ namespace UnityEngine.AddressableAssets
             string k = key?.ToString();
             var asset = GameHost.AssetRegistry.Load(k, typeof(T));
             if (asset == null) Debug.LogError($"InvalidKeyException: No Location found for Key={k}, Type={typeof(T)}");
-            return new AsyncOperationHandle<T>(asset is T t ? t : default, asset != null);
+            return new AsyncOperationHandle<T>(asset is T t ? t : default);
         }
     }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
     public struct AsyncOperationHandle<T>
     {
-        public AsyncOperationHandle(T result, bool ok) { Result = result; Status = ok ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed; }
+        public AsyncOperationHandle(T result) { Result = result; }
         public T Result { get; }
-        public AsyncOperationStatus Status { get; }
-        public bool IsDone => true;
         public T WaitForCompletion() => Result;
-        public event Action<AsyncOperationHandle<T>> Completed { add => value?.Invoke(this); remove { } }
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { On = 1 }
 }

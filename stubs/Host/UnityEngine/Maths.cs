@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: maths (Mathf, Vector2/3/4, Quaternion, Color, Color32, Bounds, Rect, Ray, Random).
+// Stand-in for the Unity engine: maths (Mathf, Vector2/3, Quaternion, Color, Bounds, Rect, Ray, Random).
 using System;
 
 namespace UnityEngine;
@@ -13,16 +13,12 @@ public static class Mathf
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int i) => Math.Abs(i);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Min(params float[] v) { float m = v[0]; foreach (var x in v) m = Min(m, x); return m; }
-    public static float Max(params float[] v) { float m = v[0]; foreach (var x in v) m = Max(m, x); return m; }
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
     public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
     public static float Round(float f) => (float)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -47,17 +43,10 @@ public struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public static Vector2 zero => new Vector2(0, 0);
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => Mathf.Sqrt(sqrMagnitude);
-    public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public override string ToString() => $"({x:F1}, {y:F1})";
 }
 
@@ -70,7 +59,6 @@ public struct Vector3
     public static Vector3 one => new Vector3(1, 1, 1);
     public static Vector3 up => new Vector3(0, 1, 0);
     public static Vector3 down => new Vector3(0, -1, 0);
-    public static Vector3 left => new Vector3(-1, 0, 0);
     public static Vector3 right => new Vector3(1, 0, 0);
     public static Vector3 forward => new Vector3(0, 0, 1);
     public static Vector3 back => new Vector3(0, 0, -1);
@@ -140,14 +128,6 @@ public struct Vector3
     public override string ToString() => $"({x:F1}, {y:F1}, {z:F1})";
 }
 
-public struct Vector4
-{
-    public float x, y, z, w;
-    public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-    public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-    public override string ToString() => $"({x:F1}, {y:F1}, {z:F1}, {w:F1})";
-}
 
 public struct Quaternion
 {
@@ -165,8 +145,6 @@ public struct Quaternion
         Vector3 t = 2f * Vector3.Cross(u, v);
         return v + q.w * t + Vector3.Cross(u, t);
     }
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static float Angle(Quaternion a, Quaternion b)
@@ -192,21 +170,6 @@ public struct Quaternion
     }
     // Unity's order: z degrees around Z, then x around X, then y around Y.
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            float sx = Mathf.Clamp(2f * (w * x - y * z), -1f, 1f), ey, ez = 0f;
-            if (Mathf.Abs(sx) < 0.99999f)
-            {
-                ey = Mathf.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y));
-                ez = Mathf.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z));
-            }
-            else ey = Mathf.Atan2(2f * (w * y - x * z), 1f - 2f * (y * y + z * z));
-            return new Vector3(Mathf.Repeat((float)Math.Asin(sx) * Mathf.Rad2Deg, 360f), Mathf.Repeat(ey * Mathf.Rad2Deg, 360f), Mathf.Repeat(ez * Mathf.Rad2Deg, 360f));
-        }
-    }
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
     {
@@ -261,14 +224,10 @@ public struct Color
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new Color(1, 1, 1);
     public static Color black => new Color(0, 0, 0);
-    public static Color red => new Color(1, 0, 0);
     public static Color clear => new Color(0, 0, 0, 0);
     public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
     public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
-    public static bool operator ==(Color x, Color y) { Color d = x - y; return d.r * d.r + d.g * d.g + d.b * d.b + d.a * d.a < 1e-10f; }
-    public static bool operator !=(Color x, Color y) => !(x == y);
     public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return x + (y - x) * t; }
     public static Color HSVToRGB(float H, float S, float V)
@@ -282,15 +241,6 @@ public struct Color
     }
 }
 
-public struct Color32
-{
-    public byte r, g, b, a;
-    public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-    static byte B(float f) => (byte)Mathf.RoundToInt(Mathf.Clamp01(f) * 255f);
-    public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
-    public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-    public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
-}
 
 public struct Bounds
 {
@@ -321,7 +271,6 @@ public struct Ray
     public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
     public Vector3 origin { get; set; }
     public Vector3 direction { get; set; }
-    public Vector3 GetPoint(float distance) => origin + direction * distance;
 }
 
 public static class Random
@@ -339,5 +288,4 @@ public static class Random
             return new Vector3(r * Mathf.Cos(a), r * Mathf.Sin(a), z);
         }
     }
-    public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
 }

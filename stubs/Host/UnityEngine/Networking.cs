@@ -8,21 +8,12 @@ namespace UnityEngine.Networking
     public static class NetworkServer
     {
         public static bool active { get; set; } = true;
-        public static void Spawn(GameObject obj) { }
-        public static void Destroy(GameObject obj) => Object.Destroy(obj);
-    }
-
-    public static class NetworkClient
-    {
-        public static bool active { get; set; } = true;
     }
 
     public struct NetworkInstanceId
     {
         public NetworkInstanceId(uint value) { Value = value; }
         public uint Value { get; }
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
         public override bool Equals(object o) => o is NetworkInstanceId n && n.Value == Value;
         public override int GetHashCode() => (int)Value;
         public override string ToString() => Value.ToString();
@@ -36,19 +27,9 @@ namespace UnityEngine.Networking
         static readonly Dictionary<uint, NetworkIdentity> live = new Dictionary<uint, NetworkIdentity>();
         [NonSerialized] NetworkInstanceId m_NetId;
         public NetworkInstanceId netId => m_NetId;
-        public bool isServer => NetworkServer.active;
-        public bool hasAuthority => true;
         public static GameObject Find(NetworkInstanceId netId) => live.TryGetValue(netId.Value, out var n) && n ? n.gameObject : null;
         void Awake() { m_NetId = new NetworkInstanceId(++lastId); live[m_NetId.Value] = this; }
         void OnDestroy() => live.Remove(m_NetId.Value);
-    }
-
-    public class NetworkBehaviour : MonoBehaviour
-    {
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => true;
-        public NetworkInstanceId netId => GetComponent<NetworkIdentity>() is NetworkIdentity n && n ? n.netId : default;
     }
 
     public class NetworkWriter
@@ -58,12 +39,9 @@ namespace UnityEngine.Networking
         public NetworkWriter() { w = new BinaryWriter(stream); }
         public byte[] ToArray() { w.Flush(); return stream.ToArray(); }
         public void Write(int value) => w.Write(value);
-        public void Write(uint value) => w.Write(value);
         public void Write(float value) => w.Write(value);
         public void Write(bool value) => w.Write(value);
-        public void Write(string value) { w.Write(value != null); if (value != null) w.Write(value); }
         public void Write(Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
-        public void Write(Quaternion q) { w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); }
         // A GameObject travels as its NetworkIdentity's id (0 when it has none).
         public void Write(GameObject value) { var n = value ? value.GetComponent<NetworkIdentity>() : null; w.Write(n ? n.netId.Value : 0u); }
     }
@@ -72,14 +50,10 @@ namespace UnityEngine.Networking
     {
         readonly BinaryReader r;
         public NetworkReader(byte[] buffer) { r = new BinaryReader(new MemoryStream(buffer ?? new byte[0])); }
-        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
         public int ReadInt32() => r.ReadInt32();
-        public uint ReadUInt32() => r.ReadUInt32();
         public float ReadSingle() => r.ReadSingle();
         public bool ReadBoolean() => r.ReadBoolean();
-        public string ReadString() => r.ReadBoolean() ? r.ReadString() : null;
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public GameObject ReadGameObject() { uint id = r.ReadUInt32(); return id == 0 ? null : NetworkIdentity.Find(new NetworkInstanceId(id)); }
     }
 }

@@ -13,7 +13,6 @@ public class Object
     [NonSerialized] internal bool destroyed, dontDestroy;
     string m_Name = "";
     public virtual string name { get => m_Name; set => m_Name = value; }
-    public int GetInstanceID() => id;
     internal void NewId() { id = ++lastId; destroyed = false; }
     internal virtual void OnCloned() { }
 
@@ -27,14 +26,12 @@ public class Object
 
     public static void Destroy(Object obj) => Engine.Destroy(obj, 0f);
     public static void Destroy(Object obj, float t) => Engine.Destroy(obj, t);
-    public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
     public static void DontDestroyOnLoad(Object target)
     {
         var go = target as GameObject ?? (target as Component)?.gameObject;
         if (go) go.transform.root.gameObject.dontDestroy = true;
     }
     public static T Instantiate<T>(T original) where T : Object => Engine.Clone(original, null, true, false, default, default);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => Engine.Clone(original, parent, false, false, default, default);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
         Engine.Clone(original, parent, worldPositionStays, false, default, default);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
@@ -53,9 +50,7 @@ public sealed partial class GameObject : Object
     Transform m_Transform;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) { this.name = name; all.Add(this); Attach(m_Transform = new Transform()); }
-    public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
 
     public Transform transform => m_Transform;
     public bool activeSelf => m_Active;
@@ -69,7 +64,6 @@ public sealed partial class GameObject : Object
         m_Active = value;
         Engine.Refresh(this);
     }
-    public bool CompareTag(string t) => tag == t;
 
     internal void Attach(Component c) { c.go = this; components.Add(c); Component.all.Add(c); }
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -81,8 +75,7 @@ public sealed partial class GameObject : Object
             return null;
         }
         foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-            foreach (var req in new[] { r.m_Type0, r.m_Type1 })
-                if (req != null && !req.IsAbstract && GetComponent(req) == null) AddComponent(req);
+            if (r.m_Type0 != null && !r.m_Type0.IsAbstract && GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
         if (type.IsDefined(typeof(DisallowMultipleComponent), true) && components.Any(c => c.GetType() == type))
         {
             Debug.LogWarning($"The component {type.Name} can't be added because {name} already contains the same component.");
@@ -100,8 +93,6 @@ public sealed partial class GameObject : Object
         return null;
     }
     public T GetComponent<T>() => GetComponent(typeof(T)) is T t ? t : default;
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-    public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
     public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
 
     internal IEnumerable<GameObject> Tree(bool includeInactive)
@@ -128,7 +119,6 @@ public sealed partial class GameObject : Object
     public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInParent<T>(bool includeInactive = false) => Ancestors(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
 
-    public static GameObject Find(string name) => all.FirstOrDefault(g => g && g.name == name && g.activeInHierarchy);
 }
 
 public class Component : Object
@@ -139,16 +129,11 @@ public class Component : Object
     public GameObject gameObject => go;
     public Transform transform => go?.transform;
     public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; } }
-    public string tag { get => go.tag; set => go.tag = value; }
-    public bool CompareTag(string t) => go.tag == t;
-    public Component GetComponent(Type type) => go.GetComponent(type);
     public T GetComponent<T>() => go.GetComponent<T>();
-    public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
     public T[] GetComponents<T>() => go.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
 }
 
 public class Behaviour : Component
@@ -159,7 +144,6 @@ public class Behaviour : Component
         get => m_Enabled;
         set { if (m_Enabled == value) return; m_Enabled = value; if (go != null) Engine.UpdateState(this); }
     }
-    public bool isActiveAndEnabled => m_Enabled && go != null && go.activeInHierarchy;
 }
 
 public class MonoBehaviour : Behaviour { }
@@ -176,7 +160,6 @@ public class ScriptableObject : Object
     }
 }
 
-public enum Space { World = 0, Self = 1 }
 
 public class Transform : Component, IEnumerable
 {
@@ -192,20 +175,8 @@ public class Transform : Component, IEnumerable
     public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
     public Transform parent { get => m_Parent; set => SetParent(value, true); }
     public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_Parent) if (t == p) return true; return false; }
-    public Transform Find(string n)
-    {
-        Transform t = this;
-        foreach (var part in n.Split('/'))
-        {
-            t = t.children.FirstOrDefault(c => c && c.name == part);
-            if (t == null) return null;
-        }
-        return t;
-    }
 
     public Vector3 position
     {
@@ -217,11 +188,9 @@ public class Transform : Component, IEnumerable
         get { var r = m_LocalRotation; for (var t = m_Parent; t != null; t = t.m_Parent) r = t.m_LocalRotation * r; return r; }
         set => m_LocalRotation = (m_Parent != null ? Quaternion.Inverse(m_Parent.rotation) * value : value).normalized;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => m_Parent != null ? Vector3.Scale(m_Parent.lossyScale, m_LocalScale) : m_LocalScale;
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
     public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
     public Vector3 TransformPoint(Vector3 p)
     {
@@ -234,10 +203,8 @@ public class Transform : Component, IEnumerable
         return Div(Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition), m_LocalScale);
     }
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     static Vector3 Div(Vector3 a, Vector3 s) => new Vector3(s.x == 0 ? 0 : a.x / s.x, s.y == 0 ? 0 : a.y / s.y, s.z == 0 ? 0 : a.z / s.z);
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (!p) p = null;
@@ -261,12 +228,4 @@ public class Transform : Component, IEnumerable
         p?.children.Add(this);
     }
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-    public void LookAt(Transform target) => LookAt(target.position);
-    public void LookAt(Vector3 worldPosition, Vector3? worldUp = null)
-    {
-        Vector3 d = worldPosition - position;
-        if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp ?? Vector3.up);
-    }
-    public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) =>
-        rotation = relativeTo == Space.Self ? rotation * Quaternion.Euler(eulers) : Quaternion.Euler(eulers) * rotation;
 }

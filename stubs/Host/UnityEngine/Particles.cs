@@ -4,13 +4,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, MeshRenderer = 13, SkinnedMeshRenderer = 14 }
-public enum ParticleSystemMeshShapeType { Vertex = 0, Edge = 1, Triangle = 2 }
+public enum ParticleSystemCurveMode { Constant = 0, TwoConstants = 3 }
+public enum ParticleSystemSimulationSpace { World = 1 }
+public enum ParticleSystemScalingMode { Local = 1, Shape = 2 }
+public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, SkinnedMeshRenderer = 14 }
+public enum ParticleSystemMeshShapeType { Triangle = 2 }
 public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+public enum ParticleSystemRenderMode { Billboard = 0 }
 
 [RequireComponent(typeof(ParticleSystemRenderer)), DisallowMultipleComponent]
 public sealed class ParticleSystem : Component
@@ -39,26 +39,22 @@ public sealed class ParticleSystem : Component
     {
         readonly ParticleSystem s;
         internal MainModule(ParticleSystem s) { this.s = s; }
-        public float duration { get => s.m_Duration; set => s.m_Duration = value; }
         public bool loop { get => s.m_Loop; set => s.m_Loop = value; }
         public bool playOnAwake { get => s.m_PlayOnAwake; set => s.m_PlayOnAwake = value; }
         public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
         public float startLifetimeMultiplier { get => s.m_StartLifetime.Scalar; set => s.m_StartLifetime.Scalar = value; }
         public MinMaxCurve startSpeed { get => s.m_StartSpeed; set => s.m_StartSpeed = value; }
-        public float startSpeedMultiplier { get => s.m_StartSpeed.Scalar; set => s.m_StartSpeed.Scalar = value; }
         public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
         public float startSizeMultiplier { get => s.m_StartSize.Scalar; set => s.m_StartSize.Scalar = value; }
         public MinMaxCurve gravityModifier { get => s.m_Gravity; set => s.m_Gravity = value; }
         public ParticleSystemSimulationSpace simulationSpace { get => s.m_Space; set => s.m_Space = value; }
         public ParticleSystemScalingMode scalingMode { get => s.m_Scaling; set => s.m_Scaling = value; }
-        public int maxParticles { get => s.m_MaxParticles; set => s.m_MaxParticles = value; }
     }
 
     public struct EmissionModule
     {
         readonly ParticleSystem s;
         internal EmissionModule(ParticleSystem s) { this.s = s; }
-        public bool enabled { get => s.m_EmissionOn; set => s.m_EmissionOn = value; }
         public MinMaxCurve rateOverTime { get => s.m_Rate; set => s.m_Rate = value; }
         public float rateOverTimeMultiplier { get => s.m_Rate.Scalar; set => s.m_Rate.Scalar = value; }
     }
@@ -109,7 +105,7 @@ public sealed class ParticleSystem : Component
 
     // Serialized settings (Unity's defaults); copied by Instantiate.
     float m_Duration = 5f, m_Radius = 1f, m_RadiusThickness = 1f;
-    bool m_Loop = true, m_PlayOnAwake = true, m_EmissionOn = true, m_ShapeOn = true, m_VelocityOn, m_ForceOn, m_NoiseOn;
+    bool m_Loop = true, m_PlayOnAwake = true, m_ShapeOn = true, m_VelocityOn, m_ForceOn, m_NoiseOn;
     MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_Gravity = 0f, m_Rate = 10f, m_NoiseStrength = 1f;
     MinMaxCurve[] m_Velocity = { 0f, 0f, 0f }, m_Force = { 0f, 0f, 0f };
     ParticleSystemSimulationSpace m_Space;
@@ -132,7 +128,6 @@ public sealed class ParticleSystem : Component
     public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(this);
     public NoiseModule noise => new NoiseModule(this);
 
-    public bool isPlaying => playing;
     public bool isEmitting => playing && emitting;
     public int particleCount => particles.Count;
 
@@ -155,10 +150,6 @@ public sealed class ParticleSystem : Component
             ps.playing = ps.particles.Count > 0 && ps.playing;
         }
     }
-    public void Clear(bool withChildren = true)
-    {
-        foreach (var ps in Family(withChildren)) { ps.particles.Clear(); if (!ps.emitting) ps.playing = false; }
-    }
 
     void OnEnable() { if (m_PlayOnAwake) Play(false); }
     void OnDisable() { particles.Clear(); playing = emitting = false; }
@@ -174,12 +165,9 @@ public sealed class ParticleSystem : Component
         }
         if (playing && emitting)
         {
-            if (m_EmissionOn)
-            {
-                toEmit += Mathf.Max(0f, m_Rate.Evaluate(Random.value)) * dt;
-                for (; toEmit >= 1f; toEmit -= 1f)
-                    if (particles.Count < m_MaxParticles) particles.Add((0f, Mathf.Max(0f, m_StartLifetime.Evaluate(Random.value))));
-            }
+            toEmit += Mathf.Max(0f, m_Rate.Evaluate(Random.value)) * dt;
+            for (; toEmit >= 1f; toEmit -= 1f)
+                if (particles.Count < m_MaxParticles) particles.Add((0f, Mathf.Max(0f, m_StartLifetime.Evaluate(Random.value))));
             timeInCycle += dt;
             if (timeInCycle >= m_Duration)
             {

@@ -8,12 +8,6 @@ namespace UnityEngine;
 public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
-public struct LayerMask
-{
-    public int value;
-    public static implicit operator int(LayerMask m) => m.value;
-    public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-}
 
 public struct RaycastHit
 {
@@ -21,7 +15,6 @@ public struct RaycastHit
     public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider { get; internal set; }
-    public Transform transform => collider ? collider.transform : null;
 }
 
 public class Collider : Component
@@ -29,7 +22,6 @@ public class Collider : Component
     bool m_Enabled = true;
     public bool enabled { get => m_Enabled; set => m_Enabled = value; }
     public bool isTrigger;
-    public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
     public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     public virtual Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
     // First hit of a ray (unit direction) on the shape grown by `grow`; rays starting inside miss, as in Unity.
@@ -131,8 +123,6 @@ public class Rigidbody : Component
     public float mass = 1f;
     public bool useGravity = true, isKinematic, detectCollisions = true;
     public Vector3 position { get => transform.position; set => transform.position = value; }
-    public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-    public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
     public void AddForce(Vector3 force, ForceMode mode)
     {
         if (isKinematic) return;
@@ -140,13 +130,11 @@ public class Rigidbody : Component
         velocity += mode == ForceMode.Force ? force * dt / m : mode == ForceMode.Acceleration ? force * dt
                   : mode == ForceMode.Impulse ? force / m : force;
     }
-    public void MovePosition(Vector3 p) => position = p;
 }
 
 public static class Physics
 {
-    public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
-    public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+    public const int DefaultRaycastLayers = -5, AllLayers = -1;
     public static bool queriesHitTriggers = true;
 
     static IEnumerable<Collider> Live(int mask, QueryTriggerInteraction q)
@@ -162,8 +150,6 @@ public static class Physics
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-    public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Cast(ray.origin, 0f, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
     public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Cast(origin, radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
@@ -211,13 +197,4 @@ public static class Physics
 
 public class Camera : Behaviour
 {
-    public float fieldOfView = 60f;
-    public static Camera main
-    {
-        get
-        {
-            var live = Component.all.OfType<Camera>().Where(c => c && c.isActiveAndEnabled).ToList();
-            return live.FirstOrDefault(c => c.CompareTag("MainCamera")) ?? live.FirstOrDefault();
-        }
-    }
 }
