@@ -19,7 +19,8 @@ namespace BrolyMod
             AddArmor(100f);
             var point = GiganticStomp.StompEffects(gameObject, transform.position, big: true);
             // Centred 1 unit above the ground point, so the sphere is not cut through the floor.
-            HitSphere(point + Vector3.up, Radius * AreaMult, GiganticStomp.LandDamage, 1f,
+            // Only the authority deals the hit; the effects play on every client.
+            if (isAuthority) HitSphere(point + Vector3.up, Radius * AreaMult, GiganticStomp.LandDamage, 1f,
                 Vector3.down * 2000f, 1500f, DamageType.Generic, BrolyContent.MeleeHitEffect);
             if (isAuthority) StopMovement();
         }

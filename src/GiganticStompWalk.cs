@@ -74,7 +74,7 @@ namespace BrolyMod
                 var point = transform.position + facing * (StepLength * 0.5f)
                     + side * (stomps % 2 == 0 ? 0.25f : -0.25f);
                 var ground = GiganticStomp.StompEffects(gameObject, point, big: false);
-                HitSphere(ground + Vector3.up, Radius * AreaMult, GiganticStomp.StompDamage, 1f,
+                if (isAuthority) HitSphere(ground + Vector3.up, Radius * AreaMult, GiganticStomp.StompDamage, 1f,
                     Vector3.up * 600f, 1200f, DamageType.Generic, BrolyContent.MeleeHitEffect);
                 stomps++;
             }

@@ -82,13 +82,13 @@ namespace BrolyMod
                 FighterUtil.SpawnLocal(BrolyKi.Fx("GiganticRoarEffect", gameObject), transform.position, Quaternion.identity, 3f);
                 // Only the first pulse lifts and pushes hard, 800 up and 4000 bonus; the other
                 // nine push with 300.
-                HitSphere(characterBody.corePosition, Radius * AreaMult, 1.2f, 0.25f,
+                if (isAuthority) HitSphere(characterBody.corePosition, Radius * AreaMult, 1.2f, 0.25f,
                     first ? Vector3.up * 800f : Vector3.zero, first ? 4000f : 300f, DamageType.Stun1s, null);
                 pulsesDone++;
             }
 
-            // Pulses and the roar run on every peer; only movement and the state change are
-            // authority-only.
+            // Pulses and the roar run on every peer; only their hits, movement and the state change
+            // are authority-only.
             if (!isAuthority) return;
             ProcessMovement();
             if (fixedAge >= Duration) outer.SetNextStateToMain();

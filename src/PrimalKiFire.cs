@@ -120,11 +120,13 @@ namespace BrolyMod
                 if (!r || !r.enabled || !r.gameObject.activeInHierarchy)
                     continue;
                 // Particle systems are measured separately. Meshes are taken
-                // from their own local bounds through their transform; anything
+                // from their own local bounds through their transform (a skinned
+                // mesh's bounds are relative to its root bone); anything
                 // else (line and trail renderers, whose bounds are in world
                 // space) is taken as it is.
                 if (r is ParticleSystemRenderer) Encapsulate(ref particleBounds, ref particleBounded, r.bounds, null);
-                else if (r is MeshRenderer || r is SkinnedMeshRenderer) Encapsulate(ref bounds, ref bounded, r.localBounds, r.transform);
+                else if (r is MeshRenderer || r is SkinnedMeshRenderer) Encapsulate(ref bounds, ref bounded, r.localBounds,
+                    r is SkinnedMeshRenderer skinned && skinned.rootBone ? skinned.rootBone : r.transform);
                 else Encapsulate(ref bounds, ref bounded, r.bounds, null);
             }
             // Without any mesh, the weapon's particle systems give its shape.
